@@ -1,10 +1,8 @@
 using System;
 using BepInEx.Logging;
-using _9_Kings_Mod.Core;
 using Core;
 using Core.Entities;
 using Core.Kingdoms;
-using Core.Wave;
 using UnityEngine;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;

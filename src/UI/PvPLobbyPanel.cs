@@ -142,12 +142,12 @@ namespace _9_Kings_Mod.UI
             _clashSpeedBtn = PvPUiFactory.CreateButton(matchCard.Root.transform, _theme, "ClashSpeedBtn",
                 "Clash Speed: Auto 1x", PvPButtonVariant.Primary,
                 onClick: () => PvPMatchController.Instance.CycleClashAutoSpeedMode(),
-                fontSize: 14f, height: 32f);
+                fontSize: 14f, minHeight: 32f);
 
             _leaveBtn = PvPUiFactory.CreateButton(matchCard.Root.transform, _theme, "LeaveLobbyBtn", "Leave Lobby",
                 PvPButtonVariant.Danger,
                 onClick: () => SteamPvPManager.Instance.LeaveLobby(),
-                fontSize: 13f, height: 28f);
+                fontSize: 13f, minHeight: 28f);
 
             // ---------------- Advanced (collapsible) ----------------
             _advToggleBtn = PvPUiFactory.CreateButton(body.transform, _theme, "AdvToggleBtn", "> Advanced",
@@ -161,7 +161,7 @@ namespace _9_Kings_Mod.UI
                     _advCard.Root.SetActive(_advancedExpanded);
                     _advToggleBtn.SetText(_advancedExpanded ? "v Advanced" : "> Advanced");
                 },
-                fontSize: 12f, height: 24f);
+                fontSize: 12f, minHeight: 24f);
 
             _advCard = PvPUiFactory.CreateFramedPanel(body.transform, "AdvCard",
                 _theme.CardFillSprite, _theme.CardFrameSprite, p.CardBg, p.CardBorder, includeFrameBorder: false);

@@ -173,15 +173,15 @@ namespace _9_Kings_Mod.UI
             _rematchBtn = PvPUiFactory.CreateButton(actions.transform, _theme, "RematchBtn", "Rematch",
                 PvPButtonVariant.Gold,
                 onClick: () => PvPMatchController.Instance.RequestRematchAndGoToKingSelection(),
-                fontSize: 17f, height: 42f);
+                fontSize: 17f, minHeight: 42f);
             _mainMenuBtn = PvPUiFactory.CreateButton(actions.transform, _theme, "MainMenuBtn", "Main Menu",
                 PvPButtonVariant.Secondary,
                 onClick: () => PvPMatchController.Instance.ReturnToMainMenuFromMatchOver(),
-                fontSize: 17f, height: 42f);
+                fontSize: 17f, minHeight: 42f);
             _hideBtn = PvPUiFactory.CreateButton(body.transform, _theme, "HideModalBtn", "Inspect Board",
                 PvPButtonVariant.Ghost,
                 onClick: () => _onDismiss?.Invoke(),
-                fontSize: 14f, height: 32f);
+                fontSize: 14f, minHeight: 32f);
 
             _root.SetActive(false);
         }

@@ -414,7 +414,7 @@ namespace _9_Kings_Mod.UI
             PvPUiFactory.CreateButton(actionRow.transform, _theme, "HostBtn", "Host Lobby", PvPButtonVariant.Gold, () =>
             {
                 PlayClickSfx();
-                SteamPvPManager.Instance.HostLobby(allowAutomaticConnection: true);
+                SteamPvPManager.Instance.HostLobby(friendsOnly: true);
             }, 16, minHeight: 38, fixedWidth: -1, stretch: true);
 
             PvPUiFactory.CreateButton(actionRow.transform, _theme, "JoinIdBtn", "Join by ID", PvPButtonVariant.Primary, () =>

@@ -127,10 +127,10 @@ namespace _9_Kings_Mod.UI
                     onToggleInMatchDrawer: () => _visible = !_visible);
 
                 _lobbyPanel = new PvPLobbyPanel(canvasRoot, _theme,
-                    onToggleDrawer: () => _visible = !_visible);
+                    onToggleVisible: () => _visible = !_visible);
 
                 _matchOverModal = new PvPMatchOverModal(canvasRoot, _theme,
-                    onDismissed: () => _matchOverModalDismissed = true);
+                    onDismiss: () => _matchOverModalDismissed = true);
 
                 // The drawer starts hidden; from the next frame Update drives it from _visible.
                 _lobbyPanel.Refresh(false);
@@ -214,11 +214,11 @@ namespace _9_Kings_Mod.UI
             _bannerText.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1f;
 
             _forceStartBtn = PvPUiFactory.CreateButton(_bannerFrame.Root.transform, _theme, "ForceStartBtn", "Force Start",
-                PvPButtonVariant.Danger, () => PvPMatchController.Instance.ForceStartBattleNow(), fontSize: 13f, height: 28f, width: 98f);
+                PvPButtonVariant.Danger, () => PvPMatchController.Instance.ForceStartBattleNow(), fontSize: 13f, minHeight: 28f, fixedWidth: 98f);
             _reopenModalBtn = PvPUiFactory.CreateButton(_bannerFrame.Root.transform, _theme, "ReopenResultsBtn", "Results",
-                PvPButtonVariant.Gold, () => _onReopenMatchOverModal?.Invoke(), fontSize: 13f, height: 28f, width: 82f);
+                PvPButtonVariant.Gold, () => _onReopenMatchOverModal?.Invoke(), fontSize: 13f, minHeight: 28f, fixedWidth: 82f);
             _menuToggleBtn = PvPUiFactory.CreateButton(_bannerFrame.Root.transform, _theme, "MenuToggleBtn", "F9",
-                PvPButtonVariant.Secondary, () => _onToggleInMatchDrawer?.Invoke(), fontSize: 12f, height: 28f, width: 40f);
+                PvPButtonVariant.Secondary, () => _onToggleInMatchDrawer?.Invoke(), fontSize: 12f, minHeight: 28f, fixedWidth: 40f);
 
             _bannerFrame.Root.SetActive(false);
         }
