@@ -56,8 +56,13 @@ namespace PvPMod.Tests
             _process.StandardInput.Flush();
         }
 
-        /// <summary>Waits for an output line (after those already matched) that matches the pattern.</summary>
+        /// <summary>Waits for an output line, after the last one matched, that matches the pattern.</summary>
         public Match Expect(string pattern, double seconds = 20)
+        {
+            lock (_lines) return Expect(pattern, seconds, _read, true);
+        }
+
+        private Match Expect(string pattern, double seconds, int from, bool advance)
         {
             var regex = new Regex(pattern);
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
@@ -65,10 +70,14 @@ namespace PvPMod.Tests
             {
                 while (true)
                 {
-                    for (; _read < _lines.Count; _read++)
+                    for (; from < _lines.Count; from++)
                     {
-                        var m = regex.Match(_lines[_read]);
-                        if (m.Success) { _read++; return m; }
+                        var m = regex.Match(_lines[from]);
+                        if (m.Success)
+                        {
+                            if (advance) _read = from + 1;
+                            return m;
+                        }
                     }
                     var left = deadline - DateTime.UtcNow;
                     if (left <= TimeSpan.Zero)
@@ -78,20 +87,25 @@ namespace PvPMod.Tests
             }
         }
 
-        /// <summary>Sends a command and waits for its answer line.</summary>
+        /// <summary>
+        /// Sends a command and waits for its answer line. Lines printed from the moment it was sent
+        /// stay open for the next Expect, since the game may answer before the runner does.
+        /// </summary>
         public Match Do(string command, string pattern = @"^\[Host\] ", double seconds = 20)
         {
+            int from;
+            lock (_lines) from = _read = _lines.Count;
             Send(command);
-            return Expect(pattern, seconds);
+            return Expect(pattern, seconds, from, false);
         }
 
         /// <summary>The active UI tree, as the `ui` command prints it.</summary>
         public string Ui()
         {
-            Send("ui");
             int from;
-            lock (_lines) from = _read;
-            Expect(@"^\(end of ui\)");
+            lock (_lines) from = _read = _lines.Count;
+            Send("ui");
+            Expect(@"^\(end of ui\)", 20, from, true);
             lock (_lines) return string.Join("\n", _lines.GetRange(from, _read - from));
         }
 
