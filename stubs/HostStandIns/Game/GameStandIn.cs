@@ -344,6 +344,8 @@ namespace Core
             props.Status = win ? WaveStatus.Victory : WaveStatus.Defeat;
             props.BattleDuration = Math.Max(0.01f, seconds);
             int year = Wave.Data.Wave;
+            // A won battle is one where no enemy is left standing.
+            if (win) foreach (var e in Wave.Enemies.ToArray()) if (e != null) e.gameObject.SetActive(false);
             Wave.EndWave();
             return $"year {year} ended: {props.Status} in {props.BattleDuration:0.0} s; lives {PlayerLife.Instance?.HealthPoints ?? 0}; shop {(GameplayUI_ShopView.OnScreen ? "open" : "closed")}";
         }

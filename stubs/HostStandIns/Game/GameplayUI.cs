@@ -149,7 +149,8 @@ namespace GameplayInterface
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Next()
         {
-            if (Wave.Data == null) return;
+            // A year never starts while the previous battle is still running.
+            if (Wave.Data == null || Wave.Data.CombatOn) return;
             Hide();
             Wave.Data.Wave++;
             KingdomAreaManager.UsedAtLeastOneCardThisWave = false;
