@@ -205,9 +205,10 @@ namespace Core
             Data.CombatOn = true;
             Data.EntitiesCanAct = true;
             GameplayManager.SetAutoAttack(Options != null && Options.AutoAttack);
+            // The speed controls come up with the player's speed before the bases go to combat.
+            GameplayUI.ChangeSpeedView?.Show();
             PlayerBase?.CombatOn_Change(true);
             if (Data.IsMultiplayer && MultiplayerEnemyBase != null) MultiplayerEnemyBase.CombatOn_Change(true);
-            GameplayUI.ChangeSpeedView?.Show();
             GameLog.Line($"Combat started (instant={instant})");
         }
 
