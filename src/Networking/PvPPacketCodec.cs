@@ -71,7 +71,7 @@ namespace _9_Kings_Mod.Networking
             // chunks of 49,152 + 49,152 + 1,696.
             int totalChunks = Math.Max(1, (totalBytes + MaxChunkPayloadBytes - 1) / MaxChunkPayloadBytes);
 
-            if (totalChunks > ushort.MaxValue)
+            if (totalChunks > MaxChunksPerPacket)
                 throw new InvalidOperationException($"Payload too large ({totalBytes} bytes).");
 
             var frames = new List<byte[]>(totalChunks);

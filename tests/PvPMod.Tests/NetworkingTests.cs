@@ -37,6 +37,9 @@ namespace PvPMod.Tests
             Assert.Equal(7u, pa.SequenceId);
             Assert.Equal(a, pa.Payload);
             Assert.Equal(b, pb.Payload);
+
+            // More chunks than any receiver takes (16): refused at the sender, not sent to be dropped.
+            Assert.Throws<InvalidOperationException>(() => PvPPacketCodec.Encode(PvPPacketType.KingdomSnapshot, 8, RandomBytes(17 * 49_152, 4)));
         }
 
         [Fact]
