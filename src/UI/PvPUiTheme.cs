@@ -30,6 +30,7 @@ namespace _9_Kings_Mod.UI
         public TMP_FontAsset? GameFont { get; private set; }
 
         private float _nextFontResolveTime;
+        private bool _fontApplied;
         private readonly List<TextMeshProUGUI> _registeredTexts = new List<TextMeshProUGUI>();
 
         /// <summary>
@@ -66,7 +67,7 @@ namespace _9_Kings_Mod.UI
         // Polls for the game font (at most twice per second) and applies it to registered texts once found.
         public void TickFontResolution()
         {
-            if (GameFont != null) return; // already resolved
+            if (_fontApplied) return; // already resolved and applied
             // Unscaled time keeps the polling going while the game's time scale is zero, for
             // example when paused.
             if (Time.unscaledTime < _nextFontResolveTime) return;
@@ -88,6 +89,7 @@ namespace _9_Kings_Mod.UI
                         }
                         tmp.font = GameFont;
                     }
+                    _fontApplied = true;
                 }
             }
         }

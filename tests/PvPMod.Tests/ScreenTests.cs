@@ -95,6 +95,15 @@ namespace PvPMod.Tests
             Assert.True(StandInDebug.Click("ForceStartBtn"));
             Game.TickUntil(() => Game.Ctrl.TurnPhase == PvPTurnPhase.ClashInBattle, 8, "the forced clash");
             Assert.Equal("Y3 vs Rival  |  Hearts 5-5", Game.TextOf("BannerText"));
+
+            // The game's font, first found when the main menu comes back, reaches the texts built before it.
+            var banner = StandInDebug.FindActive("BannerText").GetComponentInChildren<TMPro.TMP_Text>(true);
+            var font = ScriptableObject.CreateInstance<TMPro.TMP_FontAsset>();
+            TMPro.TMP_Settings.s_Instance = ScriptableObject.CreateInstance<TMPro.TMP_Settings>();
+            TMPro.TMP_Settings.s_Instance.m_defaultFontAsset = font;
+            Game.LoadScene("MainMenu");
+            Game.TickFor(0.6);
+            Assert.Same(font, banner.font);
         }
     }
 }
