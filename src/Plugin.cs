@@ -23,9 +23,9 @@ namespace _9_Kings_Mod
             // Log is assigned before patching and before the overlay is added, so patched code and
             // the overlay can log through Plugin.Log from their first call.
             Log = base.Log;
-            Log.LogInfo($"=========================================");
-            Log.LogInfo($"Nine Kings 1v1 PvP v0.2.1 is loaded!");
-            Log.LogInfo($"=========================================");
+            Log.LogInfo("=========================================");
+            Log.LogInfo("Nine Kings 1v1 PvP v0.2.1 is loaded!");
+            Log.LogInfo("=========================================");
 
             _harmony = new HarmonyLib.Harmony("com.belbenex.ninekings.pvp");
             _harmony.PatchAll();

@@ -52,7 +52,7 @@ namespace _9_Kings_Mod.Networking
             if (payload == null) payload = Array.Empty<byte>();
 
             PvPPacketFlags flags = PvPPacketFlags.None;
-            byte[] rawPayload = payload;
+            byte[] wirePayload = payload;
 
             // Compression applies only above 64 bytes and only if gzip comes out smaller.
             // Otherwise the raw bytes go out without the flag.
@@ -61,12 +61,12 @@ namespace _9_Kings_Mod.Networking
                 byte[] gzipData = GZipCompress(payload);
                 if (gzipData.Length < payload.Length)
                 {
-                    rawPayload = gzipData;
+                    wirePayload = gzipData;
                     flags |= PvPPacketFlags.GZipCompressed;
                 }
             }
 
-            int totalBytes = rawPayload.Length;
+            int totalBytes = wirePayload.Length;
             // This is ceiling division with at least one chunk. For example, 100,000 bytes makes 3
             // chunks of 49,152 + 49,152 + 1,696.
             int totalChunks = Math.Max(1, (totalBytes + MaxChunkPayloadBytes - 1) / MaxChunkPayloadBytes);
@@ -110,7 +110,7 @@ namespace _9_Kings_Mod.Networking
 
                 if (chunkLen > 0)
                 {
-                    Buffer.BlockCopy(rawPayload, offset, frame, HeaderSize, chunkLen);
+                    Buffer.BlockCopy(wirePayload, offset, frame, HeaderSize, chunkLen);
                 }
 
                 frames.Add(frame);
@@ -150,8 +150,8 @@ namespace _9_Kings_Mod.Networking
                 return false;
 
             byte rawType = frame[3];
-            // The accepted type range is fixed here and must track PvPPacketType values.
-            if (rawType < 1 || rawType > 12)
+            // The accepted type range runs from the first to the last PvPPacketType value.
+            if (rawType < (byte)PvPPacketType.Handshake || rawType > (byte)PvPPacketType.RematchReady)
                 return false;
 
             type = (PvPPacketType)rawType;

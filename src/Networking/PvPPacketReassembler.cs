@@ -9,7 +9,6 @@ namespace _9_Kings_Mod.Networking
     public sealed class PvPPacketReassembler
     {
         private const int MaxPendingMessages = 16;
-        private const int FrameHeaderSize = 16;
         private const int MaxCombinedPayloadSize = 524288;
         private readonly Dictionary<(ulong sender, uint sequence), PendingMessage> _pending = new();
 
@@ -43,7 +42,7 @@ namespace _9_Kings_Mod.Networking
                 // Single-chunk fast path: no need to touch the reassembly dictionary at all.
                 var payloadCopy = new byte[payloadLength];
                 if (payloadLength > 0)
-                    Buffer.BlockCopy(frame, FrameHeaderSize, payloadCopy, 0, payloadLength);
+                    Buffer.BlockCopy(frame, PvPPacketCodec.HeaderSize, payloadCopy, 0, payloadLength);
 
                 if ((flags & PvPPacketFlags.GZipCompressed) != 0)
                 {
@@ -90,7 +89,7 @@ namespace _9_Kings_Mod.Networking
             {
                 var chunkCopy = new byte[payloadLength];
                 if (payloadLength > 0)
-                    Buffer.BlockCopy(frame, FrameHeaderSize, chunkCopy, 0, payloadLength);
+                    Buffer.BlockCopy(frame, PvPPacketCodec.HeaderSize, chunkCopy, 0, payloadLength);
                 pending.Chunks[chunkIndex] = chunkCopy;
                 pending.ReceivedCount++;
             }

@@ -119,11 +119,11 @@ namespace _9_Kings_Mod.Networking
 
             _initialized = true;
 
-            SteamNative.RegisterCallback<SteamNative.GameLobbyJoinRequested_t>(333, OnGameLobbyJoinRequested);
-            SteamNative.RegisterCallback<SteamNative.LobbyChatUpdate_t>(506, OnLobbyChatUpdate);
-            SteamNative.RegisterCallback<SteamNative.LobbyDataUpdate_t>(505, OnLobbyDataUpdate);
-            SteamNative.RegisterCallback<SteamNative.P2PSessionRequest_t>(1202, OnP2PSessionRequest);
-            SteamNative.RegisterCallback<SteamNative.P2PSessionConnectFail_t>(1203, OnP2PSessionConnectFail);
+            SteamNative.RegisterCallback<SteamNative.GameLobbyJoinRequested_t>(SteamNative.k_iCallback_GameLobbyJoinRequested, OnGameLobbyJoinRequested);
+            SteamNative.RegisterCallback<SteamNative.LobbyChatUpdate_t>(SteamNative.k_iCallback_LobbyChatUpdate, OnLobbyChatUpdate);
+            SteamNative.RegisterCallback<SteamNative.LobbyDataUpdate_t>(SteamNative.k_iCallback_LobbyDataUpdate, OnLobbyDataUpdate);
+            SteamNative.RegisterCallback<SteamNative.P2PSessionRequest_t>(SteamNative.k_iCallback_P2PSessionRequest, OnP2PSessionRequest);
+            SteamNative.RegisterCallback<SteamNative.P2PSessionConnectFail_t>(SteamNative.k_iCallback_P2PSessionConnectFail, OnP2PSessionConnectFail);
 
             AddLog("SteamPvPManager initialized. Waiting for Steam API...");
         }
@@ -209,9 +209,7 @@ namespace _9_Kings_Mod.Networking
 
             SetState(PvPConnectionState.CreatingLobby);
 
-            const int k_ELobbyTypeFriendsOnly = 1;
-            const int k_ELobbyTypePublic = 2;
-            int lobbyType = friendsOnly ? k_ELobbyTypeFriendsOnly : k_ELobbyTypePublic;
+            int lobbyType = friendsOnly ? SteamNative.k_ELobbyTypeFriendsOnly : SteamNative.k_ELobbyTypePublic;
 
             // Room for two members. A zero handle means no call result will arrive, so the state
             // is reset here.
@@ -225,7 +223,7 @@ namespace _9_Kings_Mod.Networking
 
             AddLog("Creating 1v1 Steam lobby...");
 
-            SteamNative.RegisterCallResult<SteamNative.LobbyCreated_t>(call, 513, OnLobbyCreated);
+            SteamNative.RegisterCallResult<SteamNative.LobbyCreated_t>(call, SteamNative.k_iCallback_LobbyCreated, OnLobbyCreated);
         }
 
         /// <summary>
@@ -264,7 +262,7 @@ namespace _9_Kings_Mod.Networking
 
             AddLog($"Joining lobby {lobbyId}...");
 
-            SteamNative.RegisterCallResult<SteamNative.LobbyEnter_t>(call, 504, OnLobbyEntered);
+            SteamNative.RegisterCallResult<SteamNative.LobbyEnter_t>(call, SteamNative.k_iCallback_LobbyEnter, OnLobbyEntered);
         }
 
         public void OpenInviteOverlay()
@@ -292,12 +290,11 @@ namespace _9_Kings_Mod.Networking
                 return;
             }
 
-            const int k_EFriendFlagImmediate = 4;
-            int friendCount = SteamNative.GetFriendCount(k_EFriendFlagImmediate);
+            int friendCount = SteamNative.GetFriendCount(SteamNative.k_EFriendFlagImmediate);
 
             for (int i = 0; i < friendCount; i++)
             {
-                ulong friendId = SteamNative.GetFriendByIndex(i, k_EFriendFlagImmediate);
+                ulong friendId = SteamNative.GetFriendByIndex(i, SteamNative.k_EFriendFlagImmediate);
                 if (friendId == 0)
                 {
                     continue;
@@ -374,11 +371,9 @@ namespace _9_Kings_Mod.Networking
             uint sequence = _nextSequenceId++;
             List<byte[]> frames = PvPPacketCodec.Encode(type, sequence, payload, compress);
 
-            const int k_EP2PSendReliable = 2;
-
             for (int i = 0; i < frames.Count; i++)
             {
-                if (!SteamNative.SendP2PPacket(OpponentSteamId, frames[i], frames[i].Length, k_EP2PSendReliable, P2PChannel))
+                if (!SteamNative.SendP2PPacket(OpponentSteamId, frames[i], frames[i].Length, SteamNative.k_EP2PSendReliable, P2PChannel))
                 {
                     AddLog($"SendP2PPacket failed for {type} chunk {i + 1}/{frames.Count}.");
                     return false;
@@ -412,7 +407,7 @@ namespace _9_Kings_Mod.Networking
         private void SendHandshake()
         {
             _handshakeSentUtc = DateTime.UtcNow;
-            string handshake = $"{"com.belbenex.ninekings.pvp"}|{"0.2.1"}|{LocalName}";
+            string handshake = $"com.belbenex.ninekings.pvp|0.2.1|{LocalName}";
             SendText(PvPPacketType.Handshake, handshake, false);
         }
 
@@ -428,20 +423,18 @@ namespace _9_Kings_Mod.Networking
                     break;
                 }
 
-                const int maxLogicalPacket = 49168;
-                const int maxFrame = 49168;
-                if (available > maxFrame)
+                if (available > PvPPacketCodec.MaxWireFrameBytes)
                 {
                     // Read into a throwaway buffer so the frame leaves the queue instead of being
                     // seen again.
-                    _ = SteamNative.ReadP2PPacket(new byte[Math.Min(available, (uint)65536)], out uint dropSize, out ulong dropRemote, P2PChannel);
+                    _ = SteamNative.ReadP2PPacket(new byte[Math.Min(available, 65536)], out _, out ulong dropRemote, P2PChannel);
                     AddLog($"Dropped oversized P2P frame ({available} bytes) from {dropRemote}.");
                     continue;
                 }
 
                 if (_recvBuffer.Length < available)
                 {
-                    _recvBuffer = new byte[Math.Min(maxLogicalPacket, (int)Math.Max(available, (uint)(_recvBuffer.Length * 2)))];
+                    _recvBuffer = new byte[Math.Min(PvPPacketCodec.MaxWireFrameBytes, (int)Math.Max(available, (uint)(_recvBuffer.Length * 2)))];
                 }
 
                 if (!SteamNative.ReadP2PPacket(_recvBuffer, out uint size, out ulong remote, P2PChannel))
@@ -558,7 +551,7 @@ namespace _9_Kings_Mod.Networking
 
         private void OnLobbyEntered(SteamNative.LobbyEnter_t data, bool ioFailure)
         {
-            if (ioFailure || data.m_EChatRoomEnterResponse != 1 || data.m_ulSteamIDLobby == 0)
+            if (ioFailure || data.m_EChatRoomEnterResponse != SteamNative.k_EChatRoomEnterResponseSuccess || data.m_ulSteamIDLobby == 0)
             {
                 AddLog($"JoinLobby failed (ioFailure={ioFailure}, response={data.m_EChatRoomEnterResponse}).");
                 SetState(PvPConnectionState.Disconnected);
@@ -593,12 +586,12 @@ namespace _9_Kings_Mod.Networking
             }
 
             uint changeFlags = data.m_rgfChatMemberStateChange;
-            const uint kEntered = 1u;
             // Any of these bits counts as leaving. Only the current opponent's exit is acted on.
-            const uint kExitedLike = (1u << 1) | (1u << 2) | (1u << 3) | (1u << 4);
+            const uint kExitedLike = SteamNative.k_EChatMemberStateChangeLeft | SteamNative.k_EChatMemberStateChangeDisconnected
+                | SteamNative.k_EChatMemberStateChangeKicked | SteamNative.k_EChatMemberStateChangeBanned;
 
             // Entry wins when both kinds of bit are set.
-            if ((changeFlags & kEntered) != 0)
+            if ((changeFlags & SteamNative.k_EChatMemberStateChangeEntered) != 0)
             {
                 AddLog("Player joined lobby: " + SteamNative.GetFriendPersonaName(data.m_ulSteamIDUserChanged));
                 RefreshLobbyMembers();
