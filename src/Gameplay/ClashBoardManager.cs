@@ -240,20 +240,20 @@ internal sealed class ClashBoardManager
             Core.TrapperTrapsManager.ReleaseMultiplayerEnemyTraps();
             Core.Wave.MultiplayerEnemyWallsRepresentation?.Clear(false);
 
-            var base_ = Core.Wave.MultiplayerEnemyBase;
-            if (base_ != null)
+            var enemyBase = Core.Wave.MultiplayerEnemyBase;
+            if (enemyBase != null)
             {
                 // The opponent base keeps no attack callbacks, timers or auto-attack state from
                 // the previous board.
-                base_._canAttack = null;
-                base_._attackFunction = null;
-                base_._autoAttackPosition = null;
-                base_._getAttackCircleRadius = null;
-                base_._targetArea = null;
-                base_._lastAttackTime = 0f;
-                base_._nextAttackTime = 0f;
-                base_.TakingDamage = false;
-                base_.forceAutoAttack = false;
+                enemyBase._canAttack = null;
+                enemyBase._attackFunction = null;
+                enemyBase._autoAttackPosition = null;
+                enemyBase._getAttackCircleRadius = null;
+                enemyBase._targetArea = null;
+                enemyBase._lastAttackTime = 0f;
+                enemyBase._nextAttackTime = 0f;
+                enemyBase.TakingDamage = false;
+                enemyBase.forceAutoAttack = false;
             }
 
             var warlord = Core.Wave.MultiplayerEnemyWarlordManager;
@@ -738,7 +738,7 @@ internal sealed class ClashBoardManager
         // it.
         tex.hideFlags = HideFlags.DontUnloadUnusedAsset;
 
-        var clearT = new Color(0f, 0f, 0f, 0f);
+        var transparentColor = new Color(0f, 0f, 0f, 0f);
         var maroonDarkBaseColor = new Color(0.22f, 0.02f, 0.03f, 0.55f);
         var redVividCoreColor = new Color(1.00f, 0.24f, 0.28f, 0.86f);
         var redGlowTightColor = new Color(1.00f, 0.22f, 0.26f, 0.14f);
@@ -775,7 +775,7 @@ internal sealed class ClashBoardManager
                 }
                 else
                 {
-                    tex.SetPixel(x, y, clearT);
+                    tex.SetPixel(x, y, transparentColor);
                 }
             }
         }

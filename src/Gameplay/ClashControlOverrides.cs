@@ -24,7 +24,7 @@ internal sealed class ClashControlOverrides
     /// Lets the speed override run once per wave. If the player changes speed mid-clash, that
     /// choice is kept until ResetForNewWave or RestoreSpeedAfterClash.
     /// </summary>
-    private bool _appliedClash1xThisWave;
+    private bool _appliedClashSpeedThisWave;
     private GameplayUI_ChangeSpeedView.Speed _savedPreferredSpeed;
 
     public ClashAutoSpeedMode AutoSpeedMode { get; set; } = ClashAutoSpeedMode.Normal1x;
@@ -66,12 +66,12 @@ internal sealed class ClashControlOverrides
     {
         _restorableAutoAttack = false;
         _hasSavedPreClashSpeed = false;
-        _appliedClash1xThisWave = false;
+        _appliedClashSpeedThisWave = false;
     }
 
     public void ResetForNewWave()
     {
-        _appliedClash1xThisWave = false;
+        _appliedClashSpeedThisWave = false;
     }
 
     public void EnforceAutoAttackForClash(bool forceAutoAttack)
@@ -149,17 +149,17 @@ internal sealed class ClashControlOverrides
             return;
         }
 
-        ApplyClashAuto1xSpeed(speedView, source);
+        ApplyClashAutoSpeed(speedView, source);
     }
 
-    public void ApplyClashAuto1xSpeed(GameplayUI_ChangeSpeedView speedView, string source)
+    public void ApplyClashAutoSpeed(GameplayUI_ChangeSpeedView speedView, string source)
     {
         if (AutoSpeedMode == ClashAutoSpeedMode.Off)
         {
             return;
         }
 
-        if (_appliedClash1xThisWave)
+        if (_appliedClashSpeedThisWave)
         {
             return;
         }
@@ -193,7 +193,7 @@ internal sealed class ClashControlOverrides
             // Keep the visible speed-button selection in sync, if the view exposes buttons.
             SyncSpeedButtonSelection(speedView, targetSpeed);
 
-            _appliedClash1xThisWave = true;
+            _appliedClashSpeedThisWave = true;
             Plugin.Log?.LogInfo(
                 $"[PvPMatch] Clash Auto-Speed ({source}): speed -> {GameplayUI_ChangeSpeedView.FastingForward} (target={targetSpeed}), " +
                 $"timeScale {beforeTimeScale:0.00} -> {UnityEngine.Time.timeScale:0.00} " +
@@ -201,14 +201,14 @@ internal sealed class ClashControlOverrides
         }
         catch (Exception ex)
         {
-            Plugin.Log?.LogWarning($"[PvPMatch] ApplyClashAuto1xSpeed({source}) warning: {ex.Message}");
+            Plugin.Log?.LogWarning($"[PvPMatch] ApplyClashAutoSpeed({source}) warning: {ex.Message}");
         }
     }
 
     public void RestoreSpeedAfterClash()
     {
         // Cleared even when nothing was saved, so the next clash can apply its speed again.
-        _appliedClash1xThisWave = false;
+        _appliedClashSpeedThisWave = false;
         if (!_hasSavedPreClashSpeed)
         {
             return;

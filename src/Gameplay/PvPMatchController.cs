@@ -313,21 +313,21 @@ namespace _9_Kings_Mod.Gameplay
                     // Here true means the player has left: wave data is gone, or the active scene
                     // is not "Gameplay". If the scene lookup throws, the player is treated as
                     // still in the scene.
-                    var currentScene = Core.Wave.Data == null;
-                    if (!currentScene)
+                    var hasLeftGameplay = Core.Wave.Data == null;
+                    if (!hasLeftGameplay)
                     {
                         try
                         {
                             var sceneName = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
                             if (!string.IsNullOrEmpty(sceneName) && !string.Equals(sceneName, "Gameplay", StringComparison.OrdinalIgnoreCase))
                             {
-                                currentScene = true;
+                                hasLeftGameplay = true;
                             }
                         }
                         catch { }
                     }
 
-                    if (currentScene)
+                    if (hasLeftGameplay)
                     {
                         EndMatch("Returned to menu.");
                         return;
@@ -940,9 +940,9 @@ namespace _9_Kings_Mod.Gameplay
                 bool pvELost = Core.Wave.CurrentWaveProperties != null && Core.Wave.CurrentWaveProperties.Status == WaveStatus.Defeat;
                 if (!pvELost && Core.Wave.Instance != null)
                 {
-                    var alliesAlive0 = Core.Wave.AlliesAlive;
-                    var enemiesAlive0 = Core.Wave.EnemiesAlive;
-                    pvELost = alliesAlive0 <= 0 && enemiesAlive0 > 0;
+                    var alliesAlive = Core.Wave.AlliesAlive;
+                    var enemiesAlive = Core.Wave.EnemiesAlive;
+                    pvELost = alliesAlive <= 0 && enemiesAlive > 0;
                 }
 
                 _capturedPvELossForEndWave = pvELost;
@@ -1183,20 +1183,20 @@ namespace _9_Kings_Mod.Gameplay
         /// <summary>
         /// When native base combat flips on during a Clash, applies clash speed and highlights the opponent's units, then forwards to castle auto-aim.
         /// </summary>
-        public void OnPlayerBaseCombatOnChanged(Core.Kingdoms.PlayerBase pb, bool combatOn)
+        public void OnPlayerBaseCombatOnChanged(Core.Kingdoms.PlayerBase playerBase, bool combatOn)
         {
-            if (!IsMatchActive || pb == null) return;
+            if (!IsMatchActive || playerBase == null) return;
 
             // Both ReadyToStart and InBattle count as Clash. The opponent's base is skipped, so
             // speed and highlights follow the local base.
-            var clash = TurnPhase == PvPTurnPhase.ClashInBattle || TurnPhase == PvPTurnPhase.ClashReadyToStart;
-            if (combatOn && clash && !pb._multiplayerEnemyBase)
+            var isClashPhase = TurnPhase == PvPTurnPhase.ClashInBattle || TurnPhase == PvPTurnPhase.ClashReadyToStart;
+            if (combatOn && isClashPhase && !playerBase._multiplayerEnemyBase)
             {
-                _controlOverrides.ApplyClashAuto1xSpeed(GameplayInterface.GameplayUI.ChangeSpeedView, "CombatOn");
+                _controlOverrides.ApplyClashAutoSpeed(GameplayInterface.GameplayUI.ChangeSpeedView, "CombatOn");
                 _boardManager.HighlightActiveClashEnemies();
             }
 
-            _castleAutoAim.OnPlayerBaseCombatOnChanged(pb, combatOn, clash);
+            _castleAutoAim.OnPlayerBaseCombatOnChanged(playerBase, combatOn, isClashPhase);
         }
 
         /// <summary>Called when UI (e.g. Pause Menu Quit) intercepts early exit to clean up state and notify opponent.</summary>
@@ -1422,7 +1422,7 @@ namespace _9_Kings_Mod.Gameplay
                 var goToNextWaveBlocks = Core.Wave._goToNextWaveBlocks;
                 var pendingPlacedCardResolution = Core.Wave._pendingPlacedCardResolution;
                 var showingUI = GameplayInterface.GameplayUI.ShowingUI;
-                var showingEndU = GameplayInterface.GameplayUI.ShowingEndUIEvents;
+                var showingEndUIEvents = GameplayInterface.GameplayUI.ShowingEndUIEvents;
                 var shopOnScreen = GameplayInterface.GameplayUI_ShopView.OnScreen;
                 var queuedEndUIs = GameplayInterface.GameplayUI.m_NextUIs != null ? GameplayInterface.GameplayUI.m_NextUIs.Count : 0;
 
@@ -1458,9 +1458,9 @@ namespace _9_Kings_Mod.Gameplay
                 UnityEngine.Time.timeScale = 1f;
 
                 // Logs only if at least one watched value was dirty.
-                if (goToNextWaveBlocks != 0 || pendingPlacedCardResolution || showingUI || showingEndU || shopOnScreen || queuedEndUIs > 0)
+                if (goToNextWaveBlocks != 0 || pendingPlacedCardResolution || showingUI || showingEndUIEvents || shopOnScreen || queuedEndUIs > 0)
                 {
-                    Plugin.Log?.LogInfo($"[PvPMatch] Sanitized dirty native static state ({context}): goToNextWaveBlocks={goToNextWaveBlocks}->0, pendingPlaced={pendingPlacedCardResolution}->false, ShowingUI={showingUI}->false, ShowingEndUIEvents={showingEndU}->false, ShopOnScreen={shopOnScreen}->false, queuedEndUIs={queuedEndUIs}->0.");
+                    Plugin.Log?.LogInfo($"[PvPMatch] Sanitized dirty native static state ({context}): goToNextWaveBlocks={goToNextWaveBlocks}->0, pendingPlaced={pendingPlacedCardResolution}->false, ShowingUI={showingUI}->false, ShowingEndUIEvents={showingEndUIEvents}->false, ShopOnScreen={shopOnScreen}->false, queuedEndUIs={queuedEndUIs}->0.");
                 }
             }
             catch (Exception ex)
@@ -1497,9 +1497,9 @@ namespace _9_Kings_Mod.Gameplay
                     {
                         Core.Scene.Begin(fallbackScene).Load();
                     }
-                    catch (Exception ex2)
+                    catch (Exception fallbackEx)
                     {
-                        Plugin.Log?.LogError($"[PvPMatch] Fallback scene '{fallbackScene}' load also failed: {ex2.Message}");
+                        Plugin.Log?.LogError($"[PvPMatch] Fallback scene '{fallbackScene}' load also failed: {fallbackEx.Message}");
                     }
                 }
             }
@@ -1539,7 +1539,7 @@ namespace _9_Kings_Mod.Gameplay
             int alliesAlive = Core.Wave.Instance != null ? Core.Wave.AlliesAlive : 0;
             int enemiesAlive = Core.Wave.Instance != null ? Core.Wave.EnemiesAlive : 0;
             bool hasPlayerTarget = Core.Wave.PlayerBase != null && Core.Wave.PlayerBase.HasTarget;
-            bool hasMultiTarget = Core.Wave.MultiplayerEnemyBase != null && Core.Wave.MultiplayerEnemyBase.HasTarget;
+            bool hasEnemyBaseTarget = Core.Wave.MultiplayerEnemyBase != null && Core.Wave.MultiplayerEnemyBase.HasTarget;
 
             bool localWon;
             // A Victory or Defeat status decides the result. Failing that, the local side wins
@@ -1564,7 +1564,7 @@ namespace _9_Kings_Mod.Gameplay
             Plugin.Log?.LogInfo(
                 $"[PvPMatch] Clash Y{waveNumber} Outcome Snapshot: WaveStatus={statusText}, " +
                 $"AlliesAlive={alliesAlive}, EnemiesAlive={enemiesAlive}, " +
-                $"BaseTargets=P:{hasPlayerTarget}/E:{hasMultiTarget}, Dur={duration:0.00}s -> localWon={localWon}");
+                $"BaseTargets=P:{hasPlayerTarget}/E:{hasEnemyBaseTarget}, Dur={duration:0.00}s -> localWon={localWon}");
 
             return new PvPBattleReport(waveNumber, localWon, duration, alliesAlive, localTotalUnits);
         }
@@ -2083,12 +2083,12 @@ namespace _9_Kings_Mod.Gameplay
             // The snapshot's own year is used when it is above 0; otherwise the current year, at
             // least 1. It is written back so the stored key and the snapshot agree, and a later
             // snapshot for the same year replaces the earlier one.
-            int iWave = (snapshot.WaveData != null && snapshot.WaveData.WaveNumber > 0) ? snapshot.WaveData.WaveNumber : Math.Max(1, CurrentWaveNumber);
+            int snapshotWave = (snapshot.WaveData != null && snapshot.WaveData.WaveNumber > 0) ? snapshot.WaveData.WaveNumber : Math.Max(1, CurrentWaveNumber);
             if (snapshot.WaveData != null)
             {
-                snapshot.WaveData.WaveNumber = iWave;
+                snapshot.WaveData.WaveNumber = snapshotWave;
             }
-            _opponentSnapshotsByWave[iWave] = snapshot;
+            _opponentSnapshotsByWave[snapshotWave] = snapshot;
 
             LatestOpponentSnapshotSummary = SnapshotSerializer.DescribeSnapshot(snapshot);
 
@@ -2099,15 +2099,15 @@ namespace _9_Kings_Mod.Gameplay
                 var kingFromSnapshot = snapshot.Kings?.PlayerKing;
                 if (!string.IsNullOrEmpty(kingFromSnapshot))
                 {
-                    int kId = ResolveKingIdForName(kingFromSnapshot);
-                    if (kId >= 0)
+                    int kingId = ResolveKingIdForName(kingFromSnapshot);
+                    if (kingId >= 0)
                     {
-                        _syntheticOpponentRun.kingId = kId;
+                        _syntheticOpponentRun.kingId = kingId;
                     }
                 }
             }
 
-            Plugin.Log?.LogInfo($"[PvPMatch] Stored opponent snapshot for Clash Year {iWave}: {LatestOpponentSnapshotSummary}");
+            Plugin.Log?.LogInfo($"[PvPMatch] Stored opponent snapshot for Clash Year {snapshotWave}: {LatestOpponentSnapshotSummary}");
             UpdateStatusBanner();
         }
 
@@ -2212,11 +2212,11 @@ namespace _9_Kings_Mod.Gameplay
                     break;
                 case PvPTurnPhase.PvEBuilding:
                 case PvPTurnPhase.PvEInBattle:
-                    int peekClash = Rules.GetNextClashWave(CurrentWaveNumber);
+                    int nextClashWave = Rules.GetNextClashWave(CurrentWaveNumber);
                     // When the next Clash year is the current year, the banner shows "CLASH
                     // NEXT!".
-                    string peekText = peekClash == CurrentWaveNumber ? "CLASH NEXT!" : $"Clash Y{peekClash}";
-                    StatusBanner = $"{prefix}{heartsLabel}  |  {peekText}";
+                    string nextClashText = nextClashWave == CurrentWaveNumber ? "CLASH NEXT!" : $"Clash Y{nextClashWave}";
+                    StatusBanner = $"{prefix}{heartsLabel}  |  {nextClashText}";
                     break;
                 case PvPTurnPhase.ClashWaitingForOpponent:
                     if (HasUnresolvedEarlierClash(CurrentWaveNumber, out int stalledWave))
@@ -2225,8 +2225,8 @@ namespace _9_Kings_Mod.Gameplay
                     }
                     else
                     {
-                        string opp = OpponentReady ? "Syncing..." : "Building...";
-                        StatusBanner = $"{prefix}Y{CurrentWaveNumber} Clash  |  {opponentName}: {opp}";
+                        string opponentStatus = OpponentReady ? "Syncing..." : "Building...";
+                        StatusBanner = $"{prefix}Y{CurrentWaveNumber} Clash  |  {opponentName}: {opponentStatus}";
                     }
                     break;
                 case PvPTurnPhase.ClashReadyToStart:
@@ -2243,23 +2243,23 @@ namespace _9_Kings_Mod.Gameplay
             if (string.IsNullOrEmpty(kingName)) return 1; // Fallback King_01
 
             // Iterate through known King integer IDs to resolve matching .Owner enumeration dynamically
-            int[] knownBits = { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 16, 32, 64, 128, 256 };
+            int[] candidateKingIds = { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 16, 32, 64, 128, 256 };
             // Candidate ids are tried in list order and the first match wins. The third test
             // matches substrings of the Owner text, so a short name can fit several kings and the
             // order decides. Ids that throw are skipped.
-            Core.Entities.KingSo temp = null;
-            foreach (var bit in knownBits)
+            Core.Entities.KingSo king = null;
+            foreach (var candidateKingId in candidateKingIds)
             {
                 try
                 {
-                    if (MultiplayerSystems.MultiplayerManager.TryResolveKing(bit, ref temp) && temp != null)
+                    if (MultiplayerSystems.MultiplayerManager.TryResolveKing(candidateKingId, ref king) && king != null)
                     {
                         // Compare against object name, king name or Owner enum string
-                        if (string.Equals(((UnityEngine.Object)temp).name, kingName, StringComparison.OrdinalIgnoreCase) ||
-                            string.Equals(temp.name, kingName, StringComparison.OrdinalIgnoreCase) ||
-                            temp.Owner.ToString().IndexOf(kingName, StringComparison.OrdinalIgnoreCase) >= 0)
+                        if (string.Equals(((UnityEngine.Object)king).name, kingName, StringComparison.OrdinalIgnoreCase) ||
+                            string.Equals(king.name, kingName, StringComparison.OrdinalIgnoreCase) ||
+                            king.Owner.ToString().IndexOf(kingName, StringComparison.OrdinalIgnoreCase) >= 0)
                         {
-                            return bit;
+                            return candidateKingId;
                         }
                     }
                 }
