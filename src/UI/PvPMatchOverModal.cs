@@ -213,24 +213,24 @@ namespace _9_Kings_Mod.UI
 
             PvPUiPalette palette = _theme.Palette;
 
-            Color outcomeColor;
+            Color outcomeBorder;
             Color outcomeFill;
             string headline;
             // Any outcome other than Victory or Defeat gets draw styling.
             switch (match.MatchOutcome)
             {
                 case PvPMatchOutcome.Victory:
-                    outcomeColor = palette.SuccessBorder;
+                    outcomeBorder = palette.SuccessBorder;
                     outcomeFill = palette.SuccessFill;
                     headline = "1v1 VICTORY!";
                     break;
                 case PvPMatchOutcome.Defeat:
-                    outcomeColor = palette.DangerBorder;
+                    outcomeBorder = palette.DangerBorder;
                     outcomeFill = palette.DangerFill;
                     headline = "1v1 DEFEAT";
                     break;
                 default:
-                    outcomeColor = palette.WarningBorder;
+                    outcomeBorder = palette.WarningBorder;
                     outcomeFill = palette.WarningFill;
                     headline = "1v1 MATCH DRAW";
                     break;
@@ -238,7 +238,7 @@ namespace _9_Kings_Mod.UI
 
             // The card border takes the outcome colour, while the fill stays the normal panel
             // background.
-            _modalFrame.SetColors(palette.PanelBg, outcomeColor);
+            _modalFrame.SetColors(palette.PanelBg, outcomeBorder);
             _headerBg.color = outcomeFill;
             PvPUiFactory.SetTextIfChanged(_headlineText, headline);
 
@@ -255,11 +255,11 @@ namespace _9_Kings_Mod.UI
 
             // Falls back to "Opponent" when there is no active transport or no name. The same
             // label is reused in the rematch banner.
-            string scoreOpp = !string.IsNullOrEmpty(PvPTransportHost.Active?.OpponentName)
+            string opponentLabel = !string.IsNullOrEmpty(PvPTransportHost.Active?.OpponentName)
                 ? PvPTransportHost.Active.OpponentName : "Opponent";
             // For example, "You 3  -  1 Opponent   |   4 Clashes   |   Year 12".
             PvPUiFactory.SetTextIfChanged(_scoreText,
-                "You " + match.LocalHearts + "  -  " + match.OpponentHearts + " " + scoreOpp
+                "You " + match.LocalHearts + "  -  " + match.OpponentHearts + " " + opponentLabel
                 + "   |   " + match.ClashesCompleted + " Clashes   |   Year " + match.CurrentWaveNumber);
 
             // ---------------- Rematch banner (visibility + copy only when changed) ----------------
@@ -270,7 +270,7 @@ namespace _9_Kings_Mod.UI
             }
             if (oppWantsRematch)
             {
-                PvPUiFactory.SetTextIfChanged(_rematchBannerText, scoreOpp + " is ready for a Rematch!");
+                PvPUiFactory.SetTextIfChanged(_rematchBannerText, opponentLabel + " is ready for a Rematch!");
             }
 
             // ---------------- Clash history (only when the list length changes) ----------------

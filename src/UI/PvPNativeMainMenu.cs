@@ -163,10 +163,10 @@ namespace _9_Kings_Mod.UI
 
             _menuBtnGo = UnityEngine.Object.Instantiate(panel.optionsBtn.gameObject, parent, false);
             _menuBtnGo.name = "PvP1v1MenuButton";
-            int srcIndex = panel.startBtn.transform.GetSiblingIndex();
+            int startBtnIndex = panel.startBtn.transform.GetSiblingIndex();
             // Placing the copy at start's index + 1 puts it directly below the start button in the
             // menu layout.
-            _menuBtnGo.transform.SetSiblingIndex(srcIndex + 1);
+            _menuBtnGo.transform.SetSiblingIndex(startBtnIndex + 1);
 
             // Localize components must go before the label is set, or they would put the options
             // caption back over "1v1 PvP". DestroyImmediate removes them now rather than at the
@@ -453,8 +453,8 @@ namespace _9_Kings_Mod.UI
                     {
                         // LobbyId is filled in by Refresh while the row is visible. It stays 0
                         // until then, and 0 never triggers a join.
-                        var lobby = _friendRows[captured].LobbyId;
-                        if (lobby != 0) SteamPvPManager.Instance.JoinLobby(lobby);
+                        var lobbyId = _friendRows[captured].LobbyId;
+                        if (lobbyId != 0) SteamPvPManager.Instance.JoinLobby(lobbyId);
                     }
                 }, 14, minHeight: 28, fixedWidth: 82);
 

@@ -276,9 +276,9 @@ namespace _9_Kings_Mod.UI
             var tex = MakePointTexture(w, h);
             var clear = new Color(0f, 0f, 0f, 0f);
             var ironOuter = new Color(0.08f, 0.07f, 0.09f, 0.96f); // 1px dark steel outer edge
-            var brightGold = new Color(1.00f, 1.00f, 1.00f, 1.00f); // 1px bright top-left highlights
-            var midGold = new Color(0.82f, 0.80f, 0.78f, 0.98f);    // 1px gray midtone
-            var darkBronze = new Color(0.15f, 0.13f, 0.16f, 0.72f); // 1px bottom-right shadow / inner core
+            var highlight = new Color(1.00f, 1.00f, 1.00f, 1.00f); // 1px bright top-left highlights
+            var midtone = new Color(0.82f, 0.80f, 0.78f, 0.98f);    // 1px gray midtone
+            var innerShadow = new Color(0.15f, 0.13f, 0.16f, 0.72f); // 1px bottom-right shadow / inner core
 
             for (int y = 0; y < h; y++)
             {
@@ -305,17 +305,17 @@ namespace _9_Kings_Mod.UI
                     else if (distToEdge == 1)
                     {
                         bool isTopOrLeft = (y == h - 2) || (x == 1);
-                        tex.SetPixel(x, y, isTopOrLeft ? brightGold : midGold);
+                        tex.SetPixel(x, y, isTopOrLeft ? highlight : midtone);
                     }
                     else if (doubleTrim && distToEdge == 2)
                     {
                         // With doubleTrim, only the four corner pixels of ring 2 are bright.
-                        bool isCornerEntasis = (x == 2 || x == w - 3) && (y == 2 || y == h - 3);
-                        tex.SetPixel(x, y, isCornerEntasis ? brightGold : darkBronze);
+                        bool isRingCorner = (x == 2 || x == w - 3) && (y == 2 || y == h - 3);
+                        tex.SetPixel(x, y, isRingCorner ? highlight : innerShadow);
                     }
                     else if (!doubleTrim && distToEdge == 2)
                     {
-                        tex.SetPixel(x, y, darkBronze);
+                        tex.SetPixel(x, y, innerShadow);
                     }
                     else
                     {
@@ -331,7 +331,7 @@ namespace _9_Kings_Mod.UI
         {
             var tex = MakePointTexture(w, h);
             var clear = new Color(0f, 0f, 0f, 0f);
-            var goldOutline = new Color(0.95f, 0.95f, 0.95f, 0.96f); // Clean bright gray outline
+            var outline = new Color(0.95f, 0.95f, 0.95f, 0.96f); // Clean bright gray outline
 
             for (int y = 0; y < h; y++)
             {
@@ -348,7 +348,7 @@ namespace _9_Kings_Mod.UI
                                      IsCornerCut(x - 1, y, w, h, cornerCut) ||
                                      IsCornerCut(x, y + 1, w, h, cornerCut) ||
                                      IsCornerCut(x, y - 1, w, h, cornerCut);
-                        tex.SetPixel(x, y, (dist == 0 || onCut) ? goldOutline : clear);
+                        tex.SetPixel(x, y, (dist == 0 || onCut) ? outline : clear);
                     }
                 }
             }

@@ -307,11 +307,11 @@ namespace _9_Kings_Mod.UI
             _menuToggleBtn.SetVisible(!matchOverPhase);
 
             // Wider banner while the Force Start button is shown
-            float bannerWide = clashWarning ? 430f : 380f;
+            float bannerWidth = clashWarning ? 430f : 380f;
             // The 1 px tolerance keeps the size from being reassigned on every frame. For example,
             // 380 becomes 430 only when a clash warning starts.
-            if (Mathf.Abs(_bannerFrame.Rect.sizeDelta.x - bannerWide) > 1f)
-                _bannerFrame.Rect.sizeDelta = new Vector2(bannerWide, 38f);
+            if (Mathf.Abs(_bannerFrame.Rect.sizeDelta.x - bannerWidth) > 1f)
+                _bannerFrame.Rect.sizeDelta = new Vector2(bannerWidth, 38f);
             _bannerText.alignment = TextAlignmentOptions.MidlineLeft;
 
             // Render clash-resolution toast
